@@ -1,0 +1,340 @@
+using System.Threading.Tasks;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Calrivel.VPN;
+
+namespace Calrivel.CustomControls
+{
+    /// <summary>
+    /// Interaction logic for StatusLeds.xaml
+    /// </summary>
+    public partial class StatusLeds : UserControl
+    {
+        /// <summary>
+        /// Changes run through OnDepencyChanged, which fires only when the new value differs from
+        /// the old one. Setting the same Level twice does not repaint the lights.
+        /// </summary>
+        public static readonly DependencyProperty level = DependencyProperty.Register("Level", typeof(byte), typeof(StatusLeds), new PropertyMetadata((byte)0, OnDepencyChanged));
+        public static readonly DependencyProperty connectionStatus = DependencyProperty.Register("ConnectionStatus", typeof(ConnectionStates), typeof(StatusLeds), new PropertyMetadata(ConnectionStates.Disconnected, OnDepencyChanged));
+
+        /// <summary>
+        /// These defaults are read from Application.Current.Resources when the type is first
+        /// initialised. An Application holding a "StatusDisconnected" resource must therefore exist
+        /// before any StatusLeds is created.
+        /// </summary>
+        public static readonly DependencyProperty color1 = DependencyProperty.Register("Color1", typeof(Brush), typeof(StatusLeds), new PropertyMetadata(Application.Current.Resources["StatusDisconnected"]));
+        public static readonly DependencyProperty color2 = DependencyProperty.Register("Color2", typeof(Brush), typeof(StatusLeds), new PropertyMetadata(Application.Current.Resources["StatusDisconnected"]));
+        public static readonly DependencyProperty color3 = DependencyProperty.Register("Color3", typeof(Brush), typeof(StatusLeds), new PropertyMetadata(Application.Current.Resources["StatusDisconnected"]));
+
+        /// <summary>
+        /// This flag is static, so its value is the one from the most recent startAnimation call on
+        /// any instance. TimerTick reads it to choose between the green and the yellow pattern.
+        /// </summary>
+        static bool animconnecting = true;
+        Timer aTimer;
+        int animStep;
+
+        /// <summary>
+        /// The lights are driven by both ConnectionStatus and Level. Whichever of the two changed
+        /// last decides the three colours.
+        /// </summary>
+        private static void OnDepencyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        {
+            StatusLeds your_control = (StatusLeds)sender;
+
+            if (e.Property.Name == "ConnectionStatus")
+            {
+                if (your_control.ConnectionStatus == ConnectionStates.Disconnected)
+                {
+                    // Stop the timer first. Otherwise a pending tick could overwrite the steady
+                    // colours set below.
+                    your_control.stopAnimation();
+
+                    your_control.Color1 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    your_control.Color2 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    your_control.Color3 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                }
+                else if (your_control.ConnectionStatus == ConnectionStates.Error)
+                {
+                    your_control.stopAnimation();
+
+                    your_control.Color1 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    your_control.Color2 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    your_control.Color3 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                }
+                else if (your_control.ConnectionStatus == ConnectionStates.Connected)
+                {
+                    your_control.stopAnimation();
+
+                    your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                    your_control.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                    your_control.Color3 = (Brush)Application.Current.Resources["StatusConnected"];
+                }
+                else if (your_control.ConnectionStatus == ConnectionStates.Connecting)
+                {
+                    // Start from all grey. The first timer tick fires only after 350 ms, so these
+                    // colours show until then.
+                    your_control.Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                    your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                    your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+
+                    your_control.startAnimation(true);
+                }
+                else if (your_control.ConnectionStatus == ConnectionStates.Disconnecting)
+                {
+                    your_control.Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                    your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                    your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+
+                    your_control.startAnimation(false);
+                }
+            }
+            else if (e.Property.Name == "Level")
+            {
+                // Level is a byte. Values 0 to 2 light that many lights in "StatusConnected", and
+                // any value from 3 to 255 lights all three.
+                switch (your_control.Level)
+                {
+                    case 0:
+                        your_control.Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                        your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                        your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                        break;
+                    case 1:
+                        your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                        your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                        your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                        break;
+                    case 2:
+                        your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                        your_control.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                        your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                        break;
+                    default:
+                        your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                        your_control.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                        your_control.Color3 = (Brush)Application.Current.Resources["StatusConnected"];
+
+                        break;
+                }
+
+
+            }
+        }
+
+        /// <summary>
+        /// Any earlier timer is stopped and disposed before a new one is made, so at most one timer
+        /// per instance drives the lights. The pattern always restarts at step 0.
+        /// </summary>
+        private void startAnimation(bool connecting = true)
+        {
+            animconnecting = connecting;
+            if (aTimer != null)
+            {
+                aTimer.Stop();
+                aTimer.Dispose();
+            }
+            animStep = 0;
+            // The timer fires every 350 ms on a thread-pool thread. One full four-step cycle takes
+            // 4 × 350 = 1400 ms.
+            aTimer = new System.Timers.Timer(350);
+            aTimer.Elapsed += TimerTick;
+            aTimer.AutoReset = true;
+            aTimer.Enabled = true;
+
+        }
+
+        /// <summary>
+        /// This handler runs off the UI thread. The dependency properties belong to the dispatcher
+        /// thread, so every colour change goes through Dispatcher.Invoke.
+        /// </summary>
+        private void TimerTick(object source, ElapsedEventArgs e)
+        {
+            try
+            {
+                // Application.Current is null during shutdown. The tick then does nothing.
+                if (Application.Current != null)
+                {
+                    if (animconnecting)
+                    {
+                        // The steps are one lit, two lit, three lit, then all grey, and after that
+                        // the cycle wraps back to step 0.
+                        switch (animStep)
+                        {
+                            case 0:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                                    Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                                    Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                                }, DispatcherPriority.Background);
+                                break;
+                            case 1:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                                    Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                                    Color3 = (Brush)Application.Current.Resources["BVGrey"];
+
+                                }, DispatcherPriority.Background);
+                                break;
+                            case 2:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                                    Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                                    Color3 = (Brush)Application.Current.Resources["StatusConnected"];
+
+                                }, DispatcherPriority.Background);
+                                break;
+                            case 3:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                                    Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                                    Color3 = (Brush)Application.Current.Resources["BVGrey"];
+
+                                }, DispatcherPriority.Background);
+                                break;
+                        }
+
+                        animStep = (animStep + 1) % 4;
+                    }
+                    else
+                    {
+                        switch (animStep)
+                        {
+                            case 0:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["BVYellow"];
+                                    Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                                    Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                                }, DispatcherPriority.Background);
+                                break;
+                            case 1:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["BVYellow"];
+                                    Color2 = (Brush)Application.Current.Resources["BVYellow"];
+                                    Color3 = (Brush)Application.Current.Resources["BVGrey"];
+
+                                }, DispatcherPriority.Background);
+                                break;
+                            case 2:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["BVYellow"];
+                                    Color2 = (Brush)Application.Current.Resources["BVYellow"];
+                                    Color3 = (Brush)Application.Current.Resources["BVYellow"];
+
+                                }, DispatcherPriority.Background);
+                                break;
+                            case 3:
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                                    Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                                    Color3 = (Brush)Application.Current.Resources["BVGrey"];
+
+                                }, DispatcherPriority.Background);
+                                break;
+                        }
+
+                        // The disconnecting pattern follows the same four steps as the connecting
+                        // one, but uses "BVYellow".
+                        animStep = (animStep + 1) % 4;
+                    }
+                }
+            }
+            catch (TaskCanceledException)
+            {
+                // ignoring
+            }
+
+        }
+
+        /// <summary>
+        /// The timer field keeps its reference after disposal. startAnimation disposes it again
+        /// before creating the next one.
+        /// </summary>
+        private void stopAnimation()
+        {
+            if (aTimer != null)
+            {
+                aTimer.Stop();
+                aTimer.Dispose();
+            }
+
+        }
+
+        public ConnectionStates ConnectionStatus
+        {
+            get
+            {
+                return (ConnectionStates)GetValue(connectionStatus);
+            }
+            set
+            {
+                SetValue(connectionStatus, value);
+            }
+        }
+
+        public byte Level
+        {
+            get
+            {
+                return (byte)GetValue(level);
+            }
+            set
+            {
+                SetValue(level, value);
+            }
+        }
+
+        public Brush Color1
+        {
+            get
+            {
+                return (Brush)GetValue(color1);
+            }
+            set
+            {
+                SetValue(color1, value);
+            }
+        }
+
+        public Brush Color2
+        {
+            get
+            {
+                return (Brush)GetValue(color2);
+            }
+            set
+            {
+                SetValue(color2, value);
+            }
+        }
+
+        public Brush Color3
+        {
+            get
+            {
+                return (Brush)GetValue(color3);
+            }
+            set
+            {
+                SetValue(color3, value);
+            }
+        }
+
+
+        public StatusLeds()
+        {
+            InitializeComponent();
+        }
+    }
+}
