@@ -18,6 +18,7 @@ using Calrivel.Resources;
 using Calrivel.ViewModels;
 using Calrivel.VPN;
 using Calrivel.Views;
+using Calrivel.Views.Dialogs;
 using Application = System.Windows.Application;
 using KeyBinding = System.Windows.Input.KeyBinding;
 using Page = System.Windows.Controls.Page;
@@ -945,7 +946,7 @@ namespace Calrivel
 						case ConnectionStates.Connecting:
 							break;
 						case ConnectionStates.Connected:
-							trayIcon.ShowBalloonTip(1000, "Calrivel", StaticStrings.STATUS_DISCONNECTED, trayIcon.BalloonTipIcon);
+							trayIcon.ShowBalloonTip(1000, "Calrivel", StaticStrings.STATUS_CONNECTED, trayIcon.BalloonTipIcon);
 							break;
 						case ConnectionStates.Disconnecting:
 							break;
@@ -1373,9 +1374,9 @@ namespace Calrivel
 
 				DateTime starttime = DateTime.Now;
 
-                // Waits in steps of 100 ms while the disconnect completes; the StateChanged
-                // handler added above clears notdisconnected on the next state change.
-                while (notdisconnected && DateTime.Now.CompareTo(starttime.AddMilliseconds(50000)) == 1)
+                // Waits in steps of 100 ms, for up to 50 s, while the disconnect completes; the
+                // StateChanged handler added above clears notdisconnected on the next state change.
+                while (notdisconnected && DateTime.Now.CompareTo(starttime.AddMilliseconds(50000)) < 0)
                 {
 					Thread.Sleep(100);
                 }
@@ -1884,6 +1885,7 @@ namespace Calrivel
 					if(SettingsHelper.PromptOnExit && SettingsHelper.PromptOnServerSelect && SettingsHelper.PromptOnFailedAttempts)
                     {
 						generalSettingsViewModel.promptsResetBox = false;
+						generalSettingsViewModel.OnPropertyChanged("ShowPromptsResetBox");
 
 					}
 					generalSettingsViewModel.OnPropertyChanged("ShowPromptsResetButton");
@@ -2274,9 +2276,9 @@ namespace Calrivel
 						if (locationView!=null)
 						{
 							((SelectLocationViewModel)locationView.DataContext).ReceiveServerUpdate();
-						}else if (miniView!=null)
+						}else if (miniLocationPage!=null)
 						{
-							((SelectLocationViewModel)miniView.DataContext).ReceiveServerUpdate();
+							((SelectLocationViewModel)miniLocationPage.DataContext).ReceiveServerUpdate();
 						}
 
 					};

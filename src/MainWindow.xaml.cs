@@ -6,7 +6,7 @@ using Calrivel.Extensions;
 using System.ComponentModel;
 using Calrivel.Resources;
 using Calrivel.Views;
-using Calrivel.Model;
+using Calrivel.Models;
 using Calrivel.Views.Dialogs;
 
 namespace Calrivel

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Calrivel.Helpers;
-using Calrivel.Managers;
 
 namespace Calrivel.Models
 {

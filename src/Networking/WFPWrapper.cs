@@ -28,7 +28,7 @@ namespace Calrivel.Networking
 
             // "." means the local machine.
             serviceController.MachineName = ".";
-            serviceController.ServiceName = "LinkworkWFPCallouts";
+            serviceController.ServiceName = "MitevelWFPCallouts";
 
             if (StartTunnelService())
             {

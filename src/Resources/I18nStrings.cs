@@ -2,7 +2,6 @@ using Calrivel.Properties;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Dynamic;
-using Calrivel.Controller;
 
 namespace Calrivel.Resources
 {

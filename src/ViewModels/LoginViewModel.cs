@@ -58,6 +58,7 @@ namespace Calrivel.ViewModels
             set { 
                 email = value; 
                 IsEmailValid = Validator.IsEmailValid(value); 
+                OnPropertyChanged();
             }
         }
 

@@ -16,7 +16,6 @@ using Calrivel.Models;
 using Calrivel.Resources;
 using Calrivel.VPN;
 using Calrivel.Views;
-using Calrivel.Views.Popups;
 
 namespace Calrivel.ViewModels
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Calrivel.Utilities;
 using Calrivel.Models;
 using Calrivel.ViewModels;
 using Calrivel.Resources;

@@ -1,6 +1,7 @@
 using Calrivel.Models;
 using Calrivel.VPN;
 using System;
+using System.Diagnostics;
 using System.Management;
 using System.Net;
 using System.ServiceProcess;
@@ -59,6 +60,18 @@ namespace Calrivel.Networking.VPN
                         var io = mo.InvokeMethod("SetDNSServerSearchOrder", i, null);
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Runs a program hidden and waits for it; returns its exit code.
+        /// </summary>
+        protected int RunProcess(string fileName, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(fileName, arguments) { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden }))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
             }
         }
 

@@ -108,7 +108,7 @@ namespace Calrivel.Networking.VPN
                     string proto = "";
                     string port = "";
 
-                    if (SettingsHelper.Transport == Transport.TCP)
+                    if (SettingsHelper.Transport == Transports.TCP)
                     {
                         proto = "tcp";
                     }
@@ -123,7 +123,7 @@ namespace Calrivel.Networking.VPN
                     {
                         if (s.ip_address == server.Address)
                         {
-                            if (SettingsHelper.Transport == Transport.TCP)
+                            if (SettingsHelper.Transport == Transports.TCP)
                             {
                                 port = s.openvpn_port_tcp + "" ?? "";
                             }
@@ -227,9 +227,9 @@ namespace Calrivel.Networking.VPN
             Task.Factory.StartNew(() => {
                 this.RunOpenVPN();
             }).ContinueWith((task) => {
-                // A user-requested disconnect keeps its Disconnecting state here. Every other
-                // ending raises Disconnected.
-                if (ConnectionState != Calrivel.VPN.ConnectionStates.Disconnecting)
+                // RunOpenVPN has already settled Connecting and Disconnecting as Disconnected;
+                // the Connected and Error that it leaves end as Disconnected here.
+                if (ConnectionState == Calrivel.VPN.ConnectionStates.Connected || ConnectionState == Calrivel.VPN.ConnectionStates.Error)
                 {
                     StateChanged.Invoke(Calrivel.VPN.ConnectionStates.Disconnected);
                 }
@@ -244,7 +244,7 @@ namespace Calrivel.Networking.VPN
 
             if (App.isARM64())
             {
-                path = "arm64";
+                path = @"\arm64";
             }
             else
             {

@@ -1,0 +1,11 @@
+namespace Calrivel.VPN
+{
+    public enum ConnectionStates
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting,
+        Error
+    }
+}

@@ -1,0 +1,11 @@
+namespace Calrivel.VPN
+{
+    public enum Protocols
+    {
+        OpenVPN,
+        WireGuard,
+        IKEv2,
+        L2TP,
+        PPTP
+    }
+}
