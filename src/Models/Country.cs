@@ -13,12 +13,9 @@ namespace Calrivel.Models
         public List<Server> Servers { get; set; }
         public string Flag => getIcon(CountryCode);
 
-        /// <summary>
-        /// A copy with its own server list, so filtering the copy leaves this one as it is.
-        /// </summary>
         public Country Clone()
         {
-            return new Country() { Name = Name, CountryCode = CountryCode, Servers = new List<Server>(Servers) };
+            return (Country)MemberwiseClone();
         }
 
         /// <summary>

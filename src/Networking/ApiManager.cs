@@ -119,7 +119,7 @@ namespace Calrivel.Networking
             SettingsHelper.FetchingConfig = true;
             try
             {
-                JToken configs = Success(Send("servers/{id}/openvpn", r => r.AddUrlSegment("id", serverId)));
+                JToken configs = Success(Send("servers/{id}/openvpn", r => r.AddUrlSegment("id", serverId))) ?? throw new Exception("no configs for server " + serverId);
                 SettingsHelper.OpenVpnConfigTCP = (string)configs["tcp"];
                 SettingsHelper.OpenVpnConfigUDP = (string)configs["udp"];
                 SettingsHelper.OpenVpnServerID = serverId;

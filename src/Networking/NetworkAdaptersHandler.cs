@@ -18,7 +18,6 @@ namespace Calrivel.Networking
     /// </summary>
     public class NetworkAdapter
     {
-        public string Name { get; set; }
         public NetworkTypes Type { get; set; }
         public int InterfaceNumber { get; set; }
     }
@@ -55,7 +54,6 @@ namespace Calrivel.Networking
                     {
                         adapters.Add(new NetworkAdapter()
                         {
-                            Name = adapter.Name,
                             Type = adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet ? NetworkTypes.Ethernet : adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? NetworkTypes.Wireless : NetworkTypes.Other,
                             InterfaceNumber = adapter.GetIPProperties().GetIPv4Properties().Index
                         });

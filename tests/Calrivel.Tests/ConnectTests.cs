@@ -48,6 +48,7 @@ public class ConnectTests : ApiTest
         string config = Output("openvpn/config.ovpn");
         Assert.Contains("proto tcp", config);
         Assert.Contains("remote 192.0.2.21 443", config);
+        Assert.DoesNotContain("explicit-exit-notify", config);
         Assert.Contains("auth-user-pass", config);
         Assert.Equal(new[] { "vpn-alice", "vpn-alice-pass" }, File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Resources/openvpn/credentials")));
 
@@ -57,6 +58,7 @@ public class ConnectTests : ApiTest
         config = Output("openvpn/config.ovpn");
         Assert.Contains("proto udp", config);
         Assert.Contains("remote 192.0.2.12 1195", config);
+        Assert.Contains("explicit-exit-notify", config);
     }
 
     [Fact]

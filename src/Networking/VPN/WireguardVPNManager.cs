@@ -67,7 +67,7 @@ namespace Calrivel.Networking.VPN
             });
         }
 
-        public void WriteConfig(wg_interfaces config)
+        private void WriteConfig(wg_interfaces config)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(configPath));
             File.WriteAllText(configPath, "[Interface]\r\n"
