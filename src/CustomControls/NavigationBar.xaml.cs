@@ -9,12 +9,23 @@ namespace Calrivel.CustomControls
     /// </summary>
     public partial class NavigationBar : UserControl
     {
+        public static readonly DependencyProperty arrowSource = DependencyProperty.Register("ArrowSource", typeof(string), typeof(NavigationBar));
+
         public event EventHandler BackButtonClicked;
         public event EventHandler NextButtonClicked;
 
         public NavigationBar()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The back arrow's image, which points the other way in right-to-left languages.
+        /// </summary>
+        public string ArrowSource
+        {
+            get => (string)GetValue(arrowSource);
+            set => SetValue(arrowSource, value);
         }
 
         private void NavigationBar_Loaded(object sender, RoutedEventArgs e)
