@@ -131,7 +131,7 @@ namespace Calrivel.Networking
 
         private static void WireguardCheck(object sender, EventArgs e)
         {
-            if (!NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == WireguardVPNManager.TunnelName && n.OperationalStatus == OperationalStatus.Up))
+            if (!WireguardVPNManager.TunnelUp())
                 OnWireguardGone?.Invoke();
         }
     }

@@ -53,7 +53,7 @@ namespace Calrivel.Networking.VPN
                         throw new Exception("wireguard.exe exited with " + result);
                     while (ConnectionState == ConnectionStates.Connecting)
                     {
-                        if (NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == TunnelName && n.OperationalStatus == OperationalStatus.Up))
+                        if (TunnelUp())
                             StateChanged(ConnectionStates.Connected);
                         else
                             Thread.Sleep(250);
@@ -65,6 +65,14 @@ namespace Calrivel.Networking.VPN
                     StateChanged(ConnectionStates.Error);
                 }
             });
+        }
+
+        /// <summary>
+        /// Whether the tunnel's adapter is up.
+        /// </summary>
+        public static bool TunnelUp()
+        {
+            return NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == TunnelName && n.OperationalStatus == OperationalStatus.Up);
         }
 
         private void WriteConfig(wg_interfaces config)
