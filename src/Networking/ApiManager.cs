@@ -185,14 +185,15 @@ namespace Calrivel.Networking
         }
 
         /// <summary>
-        /// The API's answer as plain dictionaries; a changed password is stored for the next
-        /// sign-in.
+        /// The API's answer as plain dictionaries, or throws its message when the change is
+        /// refused; a changed password is stored for the next sign-in.
         /// </summary>
         public static async Task<Dictionary<string, object>> SetPasswordAsync(string password)
         {
             RestResponse response = await SendAsync("account/password", Method.Post, r => r.AddParameter("password", password)).ConfigureAwait(false);
-            if (response.IsSuccessful)
-                SettingsHelper.Password = password;
+            if (!response.IsSuccessful)
+                throw new Exception(Message(response));
+            SettingsHelper.Password = password;
             return (Dictionary<string, object>)Plain(JObject.Parse(response.Content));
         }
 

@@ -69,12 +69,14 @@ namespace Calrivel.Networking
 
         /// <summary>
         /// Turns the split-tunnelling driver's bind callout on or off, on the engine that WFPWrapper
-        /// opened.
+        /// opened, opening it first when no handle is stored yet.
         /// </summary>
         public static void HandleSplitNetworkingDriver(bool enable)
         {
             try
             {
+                if ((WFPWrapper.isARM64() ? WFPWrapperARM64.engineHandle : WFPWrapper.is64bits() ? WFPWrapper64.engineHandle : WFPWrapper32.engineHandle) == IntPtr.Zero)
+                    WFPWrapper.OpenEngine();
                 if (WFPWrapper.isARM64())
                     WFPWrapperARM64.hresult = enable ? WFPWrapperARM64.enableBindCallout(WFPWrapperARM64.engineHandle) : WFPWrapperARM64.disableBindCallout(WFPWrapperARM64.engineHandle);
                 else if (WFPWrapper.is64bits())

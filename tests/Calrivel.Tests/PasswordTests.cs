@@ -40,7 +40,7 @@ public class PasswordTests : ApiTest
 
         (string saved, string failed) = await Save(page);
         Assert.Null(saved);
-        Assert.NotNull(failed);
+        Assert.Equal("Sign in first.", failed);
         Assert.Equal("", SettingsHelper.Password);
     }
 
