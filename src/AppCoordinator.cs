@@ -229,7 +229,10 @@ namespace Calrivel
 						break;
 					case Calrivel.VPN.ConnectionStates.Connected:
 						System.IO.Stream connectedStream = Application.GetResourceStream(new Uri("pack://application:,,,/Images/Application/icon_connected.ico")).Stream;
+						// The icon it replaces is disposed, so no icon handles pile up.
+						Icon replacedIcon = trayIcon.Icon;
 						trayIcon.Icon = new Icon(connectedStream);
+						replacedIcon?.Dispose();
 
 						foreach (MenuItem item in trayIcon.ContextMenu.MenuItems)
 						{
@@ -242,7 +245,9 @@ namespace Calrivel
 						break;
 					default:
 						System.IO.Stream defaultStream = Application.GetResourceStream(new Uri("pack://application:,,,/Images/Application/icon_disconnected.ico")).Stream;
+						Icon previousIcon = trayIcon.Icon;
 						trayIcon.Icon = new Icon(defaultStream);
+						previousIcon?.Dispose();
 						foreach (MenuItem item in trayIcon.ContextMenu.MenuItems)
 						{
 							if (item.Tag == (object)"connect")
@@ -595,7 +600,7 @@ namespace Calrivel
 			{
 				try
 				{					
-					Ping myPing = new Ping();
+					using Ping myPing = new Ping();
 					// Runs on a pool thread. Failed or timed-out pings are ignored, and the UI
 					// only shows a result while still connected.
 					PingReply reply = myPing.Send(connection.CurrentServer.Address);
@@ -1019,11 +1024,9 @@ namespace Calrivel
 				DebugOutput("User signed in");
 				addConnectedTrayMenuEntries();
 				Calrivel.Networking.DataFetch.ServersUpdated += AfterFirstDataFetch;
-				Calrivel.Networking.DataFetch.UserRelatedFetched += (fetchstatus) =>
-				{
-					userDataFetched = true;
-					userDataOk = fetchstatus;
-				};
+				// Subscribed once, however often the user signs in again.
+				Calrivel.Networking.DataFetch.UserRelatedFetched -= UserRelatedFetched;
+				Calrivel.Networking.DataFetch.UserRelatedFetched += UserRelatedFetched;
 				ServerFetchCount = 0;
 				DebugOutput("Get servers triggered");
 				userDataFetched = false;
@@ -1135,6 +1138,11 @@ namespace Calrivel
 			}
 
 			return size;
+		}
+		private void UserRelatedFetched(bool fetchstatus)
+		{
+			userDataFetched = true;
+			userDataOk = fetchstatus;
 		}
 		private void AfterFirstDataFetch()
 		{
@@ -1365,18 +1373,14 @@ namespace Calrivel
 				if(connection.ConnectionState != ConnectionStates.Disconnected)
                 {
 					notdisconnected= true;
-					connection.StateChanged += (ConnectionStates state) =>
-					{
-						notdisconnected = false;
-					};
 				}
                 connection.Disconnect();
 
 				DateTime starttime = DateTime.Now;
 
-                // Waits in steps of 100 ms, for up to 50 s, while the disconnect completes; the
-                // StateChanged handler added above clears notdisconnected on the next state change.
-                while (notdisconnected && DateTime.Now.CompareTo(starttime.AddMilliseconds(50000)) < 0)
+                // Waits in steps of 100 ms, for up to 50 s, until the connection reports
+                // Disconnected. The Disconnecting that Disconnect raises doesn't end the wait.
+                while (notdisconnected && connection.ConnectionState != ConnectionStates.Disconnected && DateTime.Now.CompareTo(starttime.AddMilliseconds(50000)) < 0)
                 {
 					Thread.Sleep(100);
                 }

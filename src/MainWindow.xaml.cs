@@ -187,8 +187,6 @@ namespace Calrivel
                 // Exit. MF_STRING is zero, so leaving it out still makes text items.
                 InsertMenu(ApplicationMenu, 6, MF_BYPOSITION, _ItemTwoMenuId, "About");
                 InsertMenu(ApplicationMenu, 7, MF_BYPOSITION, _ItemOneMenuId, "Exit");
-
-                source.AddHook(new HwndSourceHook(WndProc));
             }
         }
 

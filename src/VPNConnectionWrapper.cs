@@ -139,12 +139,11 @@ namespace Calrivel
                     this.StateChanged(ConnectionStates.Disconnecting);
                     connection.Disconnect();
                 }
-                if (cTimer != null)
-                {
-                    cTimer.Stop();
-                    cTimer.Dispose();
-                    cTimer = null;
-                }
+                // Stops the timer that ticked, not whatever cTimer holds now: a state change on
+                // another thread may have disposed it already or made one for the next attempt.
+                ((Timer)source).Stop();
+                ((Timer)source).Dispose();
+                System.Threading.Interlocked.CompareExchange(ref cTimer, null, (Timer)source);
             }
         }
 

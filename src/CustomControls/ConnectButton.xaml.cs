@@ -91,10 +91,11 @@ namespace Calrivel.CustomControls
             var connectedImg = new BitmapImage();
             connectedImg.BeginInit();
             // OnLoad decodes the whole image during EndInit. The bitmap therefore does not depend
-            // on the resource stream after that call.
+            // on the resource stream after that call, which closes it.
             connectedImg.StreamSource = Application.GetResourceStream(new Uri("pack://application:,,,/Images/Button/Connected.png")).Stream;
             connectedImg.CacheOption = BitmapCacheOption.OnLoad;
             connectedImg.EndInit();
+            connectedImg.StreamSource.Dispose();
             ConnectedImage.Source = connectedImg;
 
             var notConnectedImg = new BitmapImage();
@@ -102,6 +103,7 @@ namespace Calrivel.CustomControls
             notConnectedImg.StreamSource = Application.GetResourceStream(new Uri("pack://application:,,,/Images/Button/Disconnected.png")).Stream;
             notConnectedImg.CacheOption = BitmapCacheOption.OnLoad;
             notConnectedImg.EndInit();
+            notConnectedImg.StreamSource.Dispose();
             NotConnectedImage.Source = notConnectedImg;
         }
 
@@ -116,6 +118,7 @@ namespace Calrivel.CustomControls
             connectedImg.StreamSource = Application.GetResourceStream(new Uri("pack://application:,,,/Images/Button/ConnectedPressed.png")).Stream;
             connectedImg.CacheOption = BitmapCacheOption.OnLoad;
             connectedImg.EndInit();
+            connectedImg.StreamSource.Dispose();
             ConnectedImage.Source = connectedImg;
 
             var notConnectedImg = new BitmapImage();
@@ -123,6 +126,7 @@ namespace Calrivel.CustomControls
             notConnectedImg.StreamSource = Application.GetResourceStream(new Uri("pack://application:,,,/Images/Button/DisconnectedPressed.png")).Stream;
             notConnectedImg.CacheOption = BitmapCacheOption.OnLoad;
             notConnectedImg.EndInit();
+            notConnectedImg.StreamSource.Dispose();
             NotConnectedImage.Source = notConnectedImg;
         }
     }

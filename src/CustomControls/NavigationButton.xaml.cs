@@ -73,9 +73,8 @@ namespace Calrivel.CustomControls
         {
             get
             {
-                // IconSource has no default, so reading it requires a value to have been set
-                // first.
-                return GetValue(iconSource).ToString();
+                // IconSource has no default, so it reads null until a value is set.
+                return GetValue(iconSource)?.ToString();
             }
             set
             {

@@ -30,10 +30,10 @@ namespace Calrivel.CustomControls
         public static readonly DependencyProperty color3 = DependencyProperty.Register("Color3", typeof(Brush), typeof(StatusLeds), new PropertyMetadata(Application.Current.Resources["StatusDisconnected"]));
 
         /// <summary>
-        /// This flag is static, so its value is the one from the most recent startAnimation call on
-        /// any instance. TimerTick reads it to choose between the green and the yellow pattern.
+        /// Set by this control's most recent startAnimation call. TimerTick reads it to choose
+        /// between the green and the yellow pattern.
         /// </summary>
-        static bool animconnecting = true;
+        bool animconnecting = true;
         Timer aTimer;
         int animStep;
 
@@ -149,10 +149,15 @@ namespace Calrivel.CustomControls
 
         /// <summary>
         /// This handler runs off the UI thread. The dependency properties belong to the dispatcher
-        /// thread, so every colour change goes through Dispatcher.Invoke.
+        /// thread, so every colour change goes through Dispatcher.Invoke, and is dropped there when
+        /// the timer has been stopped meanwhile, so steady colours set after the stop stay. A tick
+        /// that comes while the previous one still waits is skipped, so animStep moves one step at
+        /// a time.
         /// </summary>
         private void TimerTick(object source, ElapsedEventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(source))
+                return;
             try
             {
                 // Application.Current is null during shutdown. The tick then does nothing.
@@ -167,6 +172,8 @@ namespace Calrivel.CustomControls
                             case 0:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["StatusConnected"];
                                     Color2 = (Brush)Application.Current.Resources["BVGrey"];
                                     Color3 = (Brush)Application.Current.Resources["BVGrey"];
@@ -175,6 +182,8 @@ namespace Calrivel.CustomControls
                             case 1:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["StatusConnected"];
                                     Color2 = (Brush)Application.Current.Resources["StatusConnected"];
                                     Color3 = (Brush)Application.Current.Resources["BVGrey"];
@@ -184,6 +193,8 @@ namespace Calrivel.CustomControls
                             case 2:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["StatusConnected"];
                                     Color2 = (Brush)Application.Current.Resources["StatusConnected"];
                                     Color3 = (Brush)Application.Current.Resources["StatusConnected"];
@@ -193,6 +204,8 @@ namespace Calrivel.CustomControls
                             case 3:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["BVGrey"];
                                     Color2 = (Brush)Application.Current.Resources["BVGrey"];
                                     Color3 = (Brush)Application.Current.Resources["BVGrey"];
@@ -210,6 +223,8 @@ namespace Calrivel.CustomControls
                             case 0:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["BVYellow"];
                                     Color2 = (Brush)Application.Current.Resources["BVGrey"];
                                     Color3 = (Brush)Application.Current.Resources["BVGrey"];
@@ -218,6 +233,8 @@ namespace Calrivel.CustomControls
                             case 1:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["BVYellow"];
                                     Color2 = (Brush)Application.Current.Resources["BVYellow"];
                                     Color3 = (Brush)Application.Current.Resources["BVGrey"];
@@ -227,6 +244,8 @@ namespace Calrivel.CustomControls
                             case 2:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["BVYellow"];
                                     Color2 = (Brush)Application.Current.Resources["BVYellow"];
                                     Color3 = (Brush)Application.Current.Resources["BVYellow"];
@@ -236,6 +255,8 @@ namespace Calrivel.CustomControls
                             case 3:
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
+                                    if (!((Timer)source).Enabled)
+                                        return;
                                     Color1 = (Brush)Application.Current.Resources["BVGrey"];
                                     Color2 = (Brush)Application.Current.Resources["BVGrey"];
                                     Color3 = (Brush)Application.Current.Resources["BVGrey"];
@@ -253,6 +274,10 @@ namespace Calrivel.CustomControls
             catch (TaskCanceledException)
             {
                 // ignoring
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(source);
             }
 
         }

@@ -280,12 +280,12 @@ namespace Calrivel.Networking
 
             try {
                 // Any state other than Running or StartPending, such as Stopped or Paused,
-                // triggers Start. WaitForStatus has no timeout here, so it returns only once the
-                // service reports Running.
+                // triggers Start. WaitForStatus gives up after 30 s with a TimeoutException, so a
+                // service that fails while starting ends in the catch below.
                 if (serviceController.Status != ServiceControllerStatus.Running && serviceController.Status != ServiceControllerStatus.StartPending)
                 {
                     serviceController.Start();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                    serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     return true;
                 }
 
@@ -293,7 +293,7 @@ namespace Calrivel.Networking
                 // below.
                 if (serviceController.Status == ServiceControllerStatus.StartPending) 
                 {
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                    serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 }
 
                 if (serviceController.Status == ServiceControllerStatus.Running) 
@@ -302,8 +302,9 @@ namespace Calrivel.Networking
 
                 }
             } catch (Exception ex) {
-                // Status throws InvalidOperationException when the service isn't installed, and
-                // Start throws when the service can't start. Both cases end here and return false.
+                // Status throws InvalidOperationException when the service isn't installed, Start
+                // throws when the service can't start, and WaitForStatus when it doesn't reach
+                // Running in time. All cases end here and return false.
                 AppCoordinator.DebugOutput("Tunnel Service Start:" + ex.Message);
             }
             return false;
@@ -326,14 +327,17 @@ namespace Calrivel.Networking
                 return -3;
             }
 
-            if (hresult == 0)
+            // The result is the state the service reports after the request, not a native result
+            // left by an earlier wrapper call.
+            serviceController.Refresh();
+            if (serviceController.Status == ServiceControllerStatus.Stopped || serviceController.Status == ServiceControllerStatus.StopPending)
             {
-                AppCoordinator.DebugOutput("StopTunnelService: Success " + hresult.ToString());
+                AppCoordinator.DebugOutput("StopTunnelService: Success " + serviceController.Status.ToString());
                 return 0;
             }
             else
             {
-                AppCoordinator.DebugOutput("StopTunnelService: Fail " + hresult.ToString());
+                AppCoordinator.DebugOutput("StopTunnelService: Fail " + serviceController.Status.ToString());
                 return -1;
             }
         }
@@ -343,7 +347,9 @@ namespace Calrivel.Networking
             try
             { 
                 // A stopped service counts as missing, so every wrapper call returns -2 until this
-                // runs again with the service up.
+                // runs again with the service up. Refresh makes Status ask the service again
+                // instead of returning the state read earlier.
+                serviceController.Refresh();
                 if (serviceController.Status == ServiceControllerStatus.Stopped)
                 {
                     haveService = false;

@@ -7,7 +7,7 @@ namespace Calrivel.Networking
     /// <summary>
     /// P/Invoke bindings to the native filtering library for 32-bit systems, plus wrappers that
     /// open the engine on demand. Each wrapper returns 0 on success, -1 when the native call
-    /// returns nonzero and -3 when it throws.
+    /// returns nonzero or no engine could be opened, and -3 when it throws.
     /// </summary>
     static class WFPWrapper32 {
         /// <summary>
@@ -15,6 +15,11 @@ namespace Calrivel.Networking
         /// WFPWrapper.hresult reads it when this class is the selected one; zero means success.
         /// </summary>
         public static UInt32 hresult;
+
+        /// <summary>
+        /// Stored in hresult by an operation that finds no engine open, so that it reports failure.
+        /// </summary>
+        const UInt32 ERROR_INVALID_HANDLE = 6;
 
         /// <summary>
         /// No CallingConvention is given, so the default Winapi convention (stdcall on 32-bit
@@ -65,6 +70,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero) {
                     hresult = enableSplitTunneling(engineHandle);
                 }
@@ -96,6 +102,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero) {
                     hresult = disableSplitTunneling(engineHandle);
                 }
@@ -123,6 +130,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero) {
                     hresult = blockInternet(engineHandle);
                 }
@@ -150,6 +158,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero) {
                     hresult = unblockInternet(engineHandle);
                 }
@@ -177,6 +186,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero) {
                     hresult = reloadConfig(engineHandle);
                 }
@@ -203,6 +213,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero) {
                     hresult = reloadBlockConfig(engineHandle);
                 }
@@ -225,12 +236,13 @@ namespace Calrivel.Networking
 
         /// <summary>
         /// Errors from the native close are logged and not rethrown, so callers never see an
-        /// exception here.
+        /// exception here. The handle is cleared, so the next call opens the engine again.
         /// </summary>
         public static void CloseEngine() {
             try {
 
                 closeEngine(engineHandle);
+                engineHandle = IntPtr.Zero;
 
             }
             catch (Exception ex)

@@ -15,6 +15,11 @@ namespace Calrivel.Networking
         /// success.
         /// </summary>
         public static UInt32 hresult;
+
+        /// <summary>
+        /// Stored in hresult by an operation that finds no engine open, so that it reports failure.
+        /// </summary>
+        const UInt32 ERROR_INVALID_HANDLE = 6;
         
         /// <summary>
         /// Binding happens on first call. Load or export failures become exceptions that the
@@ -51,7 +56,7 @@ namespace Calrivel.Networking
         public static extern UInt32 disableBindCallout(IntPtr engineHandle);
 
         /// <summary>
-        /// One handle shared by all operations. IntPtr.Zero means nothing has been opened yet.
+        /// One handle shared by all operations. IntPtr.Zero means no engine is open.
         /// </summary>
         public static IntPtr engineHandle = IntPtr.Zero;
 
@@ -63,14 +68,16 @@ namespace Calrivel.Networking
         {
             try
             {
-                // Only the first successful open stores a handle. Every later call reuses it.
+                // Only the first successful open stores a handle. Every later call reuses it
+                // until CloseEngine clears it.
                 if (engineHandle == IntPtr.Zero)
                 {
                     engineHandle = openEngine();
                 }
 
                 // A zero result from openEngine skips the native call instead of passing a null
-                // handle.
+                // handle, and the call fails with ERROR_INVALID_HANDLE.
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = enableSplitTunneling(engineHandle);
@@ -108,6 +115,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = disableSplitTunneling(engineHandle);
@@ -144,6 +152,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = blockInternet(engineHandle);
@@ -179,6 +188,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = unblockInternet(engineHandle);
@@ -216,6 +226,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = reloadConfig(engineHandle);
@@ -251,6 +262,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = reloadBlockConfig(engineHandle);
@@ -275,14 +287,16 @@ namespace Calrivel.Networking
         }
 
         /// <summary>
-        /// Hands the stored handle to closeEngine. Its return value is discarded, and the logged
-        /// hresult comes from the previous operation.
+        /// Hands the stored handle to closeEngine, then clears it so the next operation opens the
+        /// engine again. Its return value is discarded, and the logged hresult comes from the
+        /// previous operation.
         /// </summary>
         public static void CloseEngine()
         {
             try
             {
                 closeEngine(engineHandle);
+                engineHandle = IntPtr.Zero;
             }
             catch (Exception e)
             {

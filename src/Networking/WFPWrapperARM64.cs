@@ -6,7 +6,7 @@ namespace Calrivel.Networking
     /// <summary>
     /// Static wrapper over the ARM64 filtering library. Every public operation shares one lazily
     /// opened engine handle and maps its outcome to 0 for success, -1 for a nonzero native status
-    /// and -3 for a managed exception.
+    /// or no engine, and -3 for a managed exception.
     /// </summary>
     static class WFPWrapperARM64
     {
@@ -15,6 +15,11 @@ namespace Calrivel.Networking
         /// reported as failure. It is shared by every method in this class.
         /// </summary>
         public static UInt32 hresult;
+
+        /// <summary>
+        /// Stored in hresult by an operation that finds no engine open, so that it reports failure.
+        /// </summary>
+        const UInt32 ERROR_INVALID_HANDLE = 6;
         
         /// <summary>
         /// DllImport binds on first call, not at load time. A missing DLL, a missing export or a
@@ -52,8 +57,8 @@ namespace Calrivel.Networking
         public static extern UInt32 disableBindCallout(IntPtr engineHandle);
 
         /// <summary>
-        /// IntPtr.Zero means no engine is open yet. The first operation that runs opens it, and
-        /// later operations reuse the same handle.
+        /// IntPtr.Zero means no engine is open. The first operation that runs opens it, and
+        /// later operations reuse the same handle until CloseEngine clears it.
         /// </summary>
         public static IntPtr engineHandle = IntPtr.Zero;
 
@@ -73,7 +78,8 @@ namespace Calrivel.Networking
                 }
 
                 // A zero handle from openEngine means the open did not succeed, so the native
-                // operation is not called with it.
+                // operation is not called with it and the call fails with ERROR_INVALID_HANDLE.
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = enableSplitTunneling(engineHandle);
@@ -112,6 +118,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = disableSplitTunneling(engineHandle);
@@ -148,6 +155,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = blockInternet(engineHandle);
@@ -183,6 +191,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = unblockInternet(engineHandle);
@@ -220,6 +229,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = reloadConfig(engineHandle);
@@ -255,6 +265,7 @@ namespace Calrivel.Networking
                     engineHandle = openEngine();
                 }
 
+                hresult = ERROR_INVALID_HANDLE;
                 if (engineHandle != IntPtr.Zero)
                 {
                     hresult = reloadBlockConfig(engineHandle);
@@ -279,14 +290,16 @@ namespace Calrivel.Networking
         }
 
         /// <summary>
-        /// Passes the stored handle to closeEngine as is. The returned status is not assigned, so
-        /// the final log line prints hresult from the previous operation.
+        /// Passes the stored handle to closeEngine as is, then clears it so the next operation
+        /// opens the engine again. The returned status is not assigned, so the final log line
+        /// prints hresult from the previous operation.
         /// </summary>
         public static void CloseEngine()
         {
             try
             {
                 closeEngine(engineHandle);
+                engineHandle = IntPtr.Zero;
             }
             catch (Exception e)
             {

@@ -81,7 +81,7 @@ namespace Calrivel.ViewModels
             set
             {
                 AppCoordinator.DebugOutput("Called current Languages set");
-                SettingsHelper.GetLanguages().Insert(0, new Language("00", "Default", "ltr"));
+                languages = value;
                 // Both are raised because CurrentLanguage is looked up in Languages.
                 OnPropertyChanged("Languages");
                 OnPropertyChanged("CurrentLanguage");

@@ -110,14 +110,17 @@ namespace Calrivel.ViewModels
                 }
                 else
                 {
-                    // On failure, isprotected and CountryFlag keep their earlier values, and
-                    // IsProtected is not raised.
+                    // On failure, an earlier lookup's protection and flag no longer hold.
                     Loading = false;
+                    isprotected = false;
+                    CountryFlag = null;
                     Country = "";
                     PublicIP = "";
                     City = "";
                     IPList = null;
                     Message = StaticStrings.IP_CHECK_FAILED;
+                    OnPropertyChanged("IsProtected");
+                    OnPropertyChanged("IsNotProtected");
                 }
 
                 // Raised on both paths because both values depend on gotipinfo.

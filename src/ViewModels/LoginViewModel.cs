@@ -23,9 +23,9 @@ namespace Calrivel.ViewModels
         private string passwordChar = "●";
         public string PasswordChar { 
             // This ignores the stored field and shows a dot only when the password has
-            // non-whitespace text. It calls Password.Trim(), so Password must be non-null when
-            // this is read.
-            get => (Password.Trim().Length > 0) ? "●" : " ";
+            // non-whitespace text. Before any password is entered, Password is null and no dot
+            // shows.
+            get => (Password?.Trim().Length > 0) ? "●" : " ";
             set {
                 passwordChar = value;
                 OnPropertyChanged();

@@ -479,7 +479,8 @@ namespace Calrivel.ViewModels
             }
 
             // Empty means nothing has been loaded yet, or every country was previously removed.
-            if (Servers.Count == 0)
+            // The merge works on the live tree in servers, never on the filtered Servers view.
+            if (servers.Count == 0)
             {
                 countries.Sort(delegate (Country a, Country b)
                 {
@@ -495,7 +496,7 @@ namespace Calrivel.ViewModels
 
                 foreach (Country country in countries)
                 {
-                    Servers.Add(country);
+                    servers.Add(country);
                 }
 
             }
@@ -507,9 +508,9 @@ namespace Calrivel.ViewModels
 
                     bool countryNotExists = true;
 
-                    for (int j = 0; j < Servers.Count; j++)
+                    for (int j = 0; j < servers.Count; j++)
                     {
-                        Country myCountry = Servers[j];
+                        Country myCountry = servers[j];
                         if (incomingCountry.CountryCode == myCountry.CountryCode)
                         {
                             countryNotExists = false;
@@ -563,14 +564,14 @@ namespace Calrivel.ViewModels
                     // countries are re-sorted below.
                     if (countryNotExists)
                     {
-                        Servers.Add(incomingCountry);
+                        servers.Add(incomingCountry);
                     }
                 }
 
                 // Iterates backwards for the same reason as the server removal above.
-                for (int i = Servers.Count - 1; i >= 0; i--)
+                for (int i = servers.Count - 1; i >= 0; i--)
                 {
-                    Country myCountry = Servers[i];
+                    Country myCountry = servers[i];
                     bool countryExists = false;
                     for (int j = 0; j < countries.Count; j++)
                     {
@@ -582,7 +583,7 @@ namespace Calrivel.ViewModels
 
                     if (!countryExists)
                     {
-                        Servers.Remove(myCountry);
+                        servers.Remove(myCountry);
                     }
                     else
                     {
@@ -594,12 +595,14 @@ namespace Calrivel.ViewModels
                 }
             }
 
-            // Tags are rebuilt from the merged tree; currentTag is not adjusted here.
+            // Tags are rebuilt from the merged tree, and currentTag follows its tag to its new
+            // place, or falls back to 0 when no server has that tag any more.
+            string tagShown = currentTag == 0 ? null : Tags[currentTag - 1];
             if (Tags == null)
                 Tags = new List<string>();
             else
                 Tags.Clear();
-            foreach (Country country in Servers)
+            foreach (Country country in servers)
             {
                 foreach (Server server in country.Servers)
                 {
@@ -615,6 +618,8 @@ namespace Calrivel.ViewModels
                     AddIfNotInList(server, favoriteServers);
                 }
             }
+
+            currentTag = Tags.IndexOf(tagShown) + 1;
 
             updateSections();
 

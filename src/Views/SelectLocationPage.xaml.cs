@@ -33,32 +33,32 @@ namespace Calrivel.Views
 
         /// <summary>
         /// Clears selection in the recommended, recent and favourite sections and in the top level
-        /// of the country tree. Any failure aborts the remaining loops silently, so a section after
-        /// the failing one may stay selected.
+        /// of the country tree. Items with no container yet are skipped. Any other failure aborts
+        /// the remaining loops silently, so a section after the failing one may stay selected.
         /// </summary>
         public void DeselectAll()
         {
             try
             {
                 // ContainerFromItem returns null for items whose container has not been generated,
-                // which throws here and ends the whole method through the empty catch.
+                // such as those of a collapsed section; they have no selection to clear.
                 for (int i = 0; i < recomsection.listBox.Items.Count; i++)
                 {
-                    ((ListBoxItem)recomsection.listBox.ItemContainerGenerator.ContainerFromItem(recomsection.listBox.Items[i])).IsSelected = false;
+                    if (recomsection.listBox.ItemContainerGenerator.ContainerFromItem(recomsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = false;
                 }
                 for (int i = 0; i < recentsection.listBox.Items.Count; i++)
                 {
-                    ((ListBoxItem)recentsection.listBox.ItemContainerGenerator.ContainerFromItem(recentsection.listBox.Items[i])).IsSelected = false;
+                    if (recentsection.listBox.ItemContainerGenerator.ContainerFromItem(recentsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = false;
                 }
                 for (int i = 0; i < favoritsection.listBox.Items.Count; i++)
                 {
-                    ((ListBoxItem)favoritsection.listBox.ItemContainerGenerator.ContainerFromItem(favoritsection.listBox.Items[i])).IsSelected = false;
+                    if (favoritsection.listBox.ItemContainerGenerator.ContainerFromItem(favoritsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = false;
                 }
                 // Only top-level tree containers are reached, so a selected server inside an
                 // expanded country is not cleared by this loop.
                 for (int i = 0; i < locationsListing.Items.Count; i++)
                 {
-                    ((TreeViewItem)locationsListing.ItemContainerGenerator.ContainerFromItem(locationsListing.Items.GetItemAt(i))).IsSelected = false;
+                    if (locationsListing.ItemContainerGenerator.ContainerFromItem(locationsListing.Items.GetItemAt(i)) is TreeViewItem item) item.IsSelected = false;
                 }
             }
             catch 
@@ -79,21 +79,21 @@ namespace Calrivel.Views
                 {
                     if (((Server)recomsection.listBox.Items.GetItemAt(i)).ID == ID)
                     {
-                        ((ListBoxItem)recomsection.listBox.ItemContainerGenerator.ContainerFromItem(recomsection.listBox.Items[i])).IsSelected = true;
+                        if (recomsection.listBox.ItemContainerGenerator.ContainerFromItem(recomsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = true;
                     }
                 }
                 for (int i = 0; i < recentsection.listBox.Items.Count; i++)
                 {
                     if (((Server)recentsection.listBox.Items.GetItemAt(i)).ID == ID)
                     {
-                        ((ListBoxItem)recentsection.listBox.ItemContainerGenerator.ContainerFromItem(recentsection.listBox.Items[i])).IsSelected = true;
+                        if (recentsection.listBox.ItemContainerGenerator.ContainerFromItem(recentsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = true;
                     }
                 }
                 for (int i = 0; i < favoritsection.listBox.Items.Count; i++)
                 {
                     if (((Server)favoritsection.listBox.Items.GetItemAt(i)).ID == ID)
                     {
-                        ((ListBoxItem)favoritsection.listBox.ItemContainerGenerator.ContainerFromItem(favoritsection.listBox.Items[i])).IsSelected = true;
+                        if (favoritsection.listBox.ItemContainerGenerator.ContainerFromItem(favoritsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = true;
                     }
                 }
             }

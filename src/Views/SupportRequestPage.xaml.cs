@@ -51,7 +51,7 @@ namespace Calrivel.Views
             dialog.Multiselect = false;
             dialog.Filter = "Images (*.png,*.jpeg,*.jpg)|*.png;*.jpeg;*.jpg";
 
-            dialog.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            dialog.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
 
             // ShowDialog returns a Forms DialogResult, so this compares its name; any result other
             // than OK, such as Cancel, attaches nothing.

@@ -17,10 +17,11 @@ namespace Calrivel.Views
         {
             if (PropertyChanged != null)
             {
-                // A language change also refreshes ArrowSource, because the arrow depends on the
-                // reading direction, which may have changed with it.
+                // A language change also refreshes ArrowSource and the page's direction, because
+                // both depend on the reading direction, which may have changed with it.
                 if (property == "AppStrings")
                 {
+                    FlowDirection = SettingsHelper.Pagedirection;
                     PropertyChanged(this, new PropertyChangedEventArgs(nameof(ArrowSource)));
                 }
                 PropertyChanged(this, new PropertyChangedEventArgs(property));
@@ -42,7 +43,7 @@ namespace Calrivel.Views
             InitializeComponent();
             // Bindings resolve AppStrings and ArrowSource on the page itself.
             DataContext = this;
-            // Read once here. OnPropertyChanged refreshes the arrow but never reassigns this.
+            // Read here, and again by OnPropertyChanged when the language changes.
             FlowDirection = SettingsHelper.Pagedirection;
         }
 

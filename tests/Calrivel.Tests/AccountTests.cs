@@ -53,6 +53,7 @@ public class AccountTests : ApiTest
         LoginViewModel login = new LoginViewModel();
         List<string> changed = new();
         login.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+        Assert.Equal(" ", login.PasswordChar);
 
         foreach (string email in new[] { "", "alice", "alice@", "alice@example", "al ice@example.com" })
         {

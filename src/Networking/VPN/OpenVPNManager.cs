@@ -100,9 +100,9 @@ namespace Calrivel.Networking.VPN
                     }
                     catch (Exception ex)
                     {
-                        // A write failure is only logged. The connection still proceeds with
-                        // whatever file already exists.
+                        // Without this account's credentials OpenVPN is not started.
                         AppCoordinator.DebugOutput("Saving OpenVPN credentials " + ex.Message);
+                        return;
                     }
 
                     string proto = "";
@@ -137,8 +137,10 @@ namespace Calrivel.Networking.VPN
 
 
                     AppCoordinator.DebugOutput($"Make openVPN config {proto}://{server}:{port}");
-                    MakeOpenVPNConfig(proto, server.Address, port);
-                    StartOpenVPNProcess();
+                    if (MakeOpenVPNConfig(proto, server.Address, port))
+                    {
+                        StartOpenVPNProcess();
+                    }
                 }
             }
             catch (Exception e)
@@ -149,7 +151,7 @@ namespace Calrivel.Networking.VPN
 
         /// <summary>
         /// The stored config is base64 UTF-8 text with [proto], [hostname] and [port] placeholders.
-        /// Returns false on any failure, and the caller ignores that.
+        /// Returns false on any failure, and then the caller doesn't start OpenVPN.
         /// </summary>
         public bool MakeOpenVPNConfig(string proto, string hostname, string port)
         {
@@ -321,6 +323,16 @@ namespace Calrivel.Networking.VPN
             catch (Exception e)
             {
                 AppCoordinator.DebugOutput("RunOpenVPN: " + e);
+            }
+
+            // OpenVPN has ended, so the password it read is not left on disk.
+            try
+            {
+                File.Delete(credentialsPath);
+            }
+            catch (Exception e)
+            {
+                AppCoordinator.DebugOutput("Removing OpenVPN credentials " + e.Message);
             }
 
             // If the process ended while still Connecting or Disconnecting, the state is settled
