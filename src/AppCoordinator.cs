@@ -123,7 +123,7 @@ namespace Calrivel
 				// The counter only has to reach 2, so a byte is wide enough for any menu this
 				// builds.
 				byte count = 0;
-				List<MenuItem> enry = new List<MenuItem>();
+				List<MenuItem> entries = new List<MenuItem>();
 				foreach (MenuItem item in trayIcon.ContextMenu.MenuItems)
 				{
 					// The connect and settings entries go in before the third existing item, so
@@ -131,19 +131,19 @@ namespace Calrivel
 					// or fewer never gets them.
 					if (count == 2)
 					{
-						enry.Add(connectMenuItem);
-						enry.Add(settingsMenuItem);
+						entries.Add(connectMenuItem);
+						entries.Add(settingsMenuItem);
 					}
 					// Existing connect and settings entries are dropped here, so calling this
 					// again rebuilds the menu without duplicating them.
 					if (item.Text != StaticStrings.TRAY_MENU_SETTINGS && (string)item.Tag != "connect")
 					{
-						enry.Add(item);
+						entries.Add(item);
 					}
 					count++;
 				}
 				trayIcon.ContextMenu.MenuItems.Clear();
-				trayIcon.ContextMenu.MenuItems.AddRange(enry.ToArray());
+				trayIcon.ContextMenu.MenuItems.AddRange(entries.ToArray());
 			}
 			catch(Exception e)
 			{
@@ -154,14 +154,14 @@ namespace Calrivel
 		{
 			try
 			{
-				List<MenuItem> enry = new List<MenuItem>();
+				List<MenuItem> entries = new List<MenuItem>();
 				foreach (MenuItem item in trayIcon.ContextMenu.MenuItems)
 				{
 					if (item.Text != StaticStrings.TRAY_MENU_SETTINGS && (string)item.Tag != "connect")
-						enry.Add(item);
+						entries.Add(item);
 				}
 				trayIcon.ContextMenu.MenuItems.Clear();
-				trayIcon.ContextMenu.MenuItems.AddRange(enry.ToArray());
+				trayIcon.ContextMenu.MenuItems.AddRange(entries.ToArray());
 			}
 			catch (Exception e)
 			{

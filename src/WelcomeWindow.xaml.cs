@@ -23,8 +23,8 @@ namespace Calrivel
         public const Int32 MF_SEPARATOR = 0x800;
         public const Int32 MF_BYPOSITION = 0x400;
         public const Int32 MF_STRING = 0x0;
-        public const Int32 _ItemOneMenuId = 1000;
-        public const Int32 _ItemTwoMenuId = 1001;
+        public const Int32 ExitMenuId = 1000;
+        public const Int32 AboutMenuId = 1001;
         #endregion
 
         #region Attributes
@@ -185,8 +185,8 @@ namespace Calrivel
 
                 // Inserted by position, these follow the separator at 5, giving separator, About,
                 // Exit. MF_STRING is zero, so leaving it out still makes text items.
-                InsertMenu(ApplicationMenu, 6, MF_BYPOSITION, _ItemTwoMenuId, "About");
-                InsertMenu(ApplicationMenu, 7, MF_BYPOSITION, _ItemOneMenuId, "Exit");
+                InsertMenu(ApplicationMenu, 6, MF_BYPOSITION, AboutMenuId, "About");
+                InsertMenu(ApplicationMenu, 7, MF_BYPOSITION, ExitMenuId, "Exit");
             }
         }
 
@@ -196,8 +196,7 @@ namespace Calrivel
             {
                 switch (wParam.ToInt32())
                 {
-                    // _ItemOneMenuId is Exit and _ItemTwoMenuId is About.
-                    case _ItemOneMenuId:
+                    case ExitMenuId:
                         // Set the Flag to True, so we can later differ between "Close" and "custom Menu Item clicked".
                         AppCoordinator.skipBallon = true;
                         // The tray icon is hidden before Shutdown so it goes away along with the
@@ -205,7 +204,7 @@ namespace Calrivel
                         AppCoordinator.trayIcon.Visible = false;
                         Application.Current.Shutdown();
                         break;
-                    case _ItemTwoMenuId:
+                    case AboutMenuId:
                         OnShowAboutClicked();
                         break;
                     // Other system commands, such as move and close, leave handled false so the
