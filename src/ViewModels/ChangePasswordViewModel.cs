@@ -14,7 +14,7 @@ namespace Calrivel.ViewModels
     {
         private string password;
         private string confirmPassword;
-        private bool enabled;
+        private bool isSaving;
         private bool isPasswordValid;
         /// <summary>
         /// Three states: 0 means the confirmation is empty, 1 means it matches, and 2 means it does
@@ -119,14 +119,14 @@ namespace Calrivel.ViewModels
         }
 
         /// <summary>
-        /// Backed by the field named enabled. It is true while a save request is running.
+        /// True while a save request is running.
         /// </summary>
         public bool IsSaving
         {
-            get { return enabled; }
+            get { return isSaving; }
             set
             {
-                enabled = value;
+                isSaving = value;
                 OnPropertyChanged("IsSaving");
             }
         }

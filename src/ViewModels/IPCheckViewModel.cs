@@ -81,24 +81,24 @@ namespace Calrivel.ViewModels
                 gotipinfo = false;
                 
                 // A null result is treated as a failed lookup.
-                LocationInformation test = ApiManager.GeoIP();
-                if (test != null)
+                LocationInformation location = ApiManager.GeoIP();
+                if (location != null)
                 {
                     Loading = false;
                     gotipinfo = true;
                     Message = "";
-                    CountryFlag = Models.Country.getIcon(test.countryCode);
-                    Country = test.country;
-                    PublicIP = test.ipAddress;
-                    City = test.city;
-                    IPList = test.socketbinds;
+                    CountryFlag = Models.Country.getIcon(location.countryCode);
+                    Country = location.country;
+                    PublicIP = location.ipAddress;
+                    City = location.city;
+                    IPList = location.socketbinds;
                     // This is reset before the scan, so an earlier match does not carry over.
                     // Addresses must be equal after trimming; the same address written another way
                     // does not match.
                     isprotected = false;
                     foreach (Serverinfo s in SettingsHelper.ServersList)
                     {
-                        if (s.ip_address.Trim() == test.ipAddress.Trim())
+                        if (s.ip_address.Trim() == location.ipAddress.Trim())
                         {
                             isprotected = true;
                             break;

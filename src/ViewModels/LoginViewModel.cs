@@ -78,12 +78,12 @@ namespace Calrivel.ViewModels
 
         }
 
-        bool enabled;
+        bool isSigningIn;
         public bool IsSigningIn {
-            get => enabled;
+            get => isSigningIn;
             set
             {
-                enabled = value;
+                isSigningIn = value;
                 OnPropertyChanged();
             }
         }

@@ -275,9 +275,9 @@ namespace Calrivel.ViewModels
                     // Countries left with no matching servers are dropped.
                     if (servermatches)
                     {
-                        var x = country.Clone();
-                        x.Servers = servers;
-                        filteredservers.Add(x);
+                        var filteredCountry = country.Clone();
+                        filteredCountry.Servers = servers;
+                        filteredservers.Add(filteredCountry);
                     }
                 }
                 filteredservers.Sort(delegate (Country a, Country b)

@@ -110,7 +110,7 @@ namespace Calrivel.Views
         public bool AddSection(string sectionname)
         {
             var iterator = SectionsPanel.Children.GetEnumerator();
-            bool alllfound = false;
+            bool sectionFound = false;
             int index = 0;
 
             while (iterator.MoveNext())
@@ -119,11 +119,11 @@ namespace Calrivel.Views
                 // not count.
                 if (iterator.Current.GetType().ToString().Equals("Calrivel.CustomControls.LocationsSection"))
                 {
-                    alllfound = true;
+                    sectionFound = true;
                 }
                 else
                 {
-                    if (alllfound)
+                    if (sectionFound)
                     {
                         LocationsSection sectionPanel = new LocationsSection();
                         sectionPanel.Title = sectionname;
@@ -264,9 +264,8 @@ namespace Calrivel.Views
                     {
                         if (SettingsHelper.AnalyticsActivated)
                         {
-                            string dateianame = server.DnsName;
                             Analytics.TrackEvent("server_favorite_toggle", new Dictionary<string, string> {
-                                { "server", dateianame },
+                                { "server", server.DnsName },
                                 { "favorite", ((CheckBox)sender).IsChecked.Value ? "On" : "Off" }
                             });
                         }

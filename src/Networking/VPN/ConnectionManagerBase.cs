@@ -47,17 +47,17 @@ namespace Calrivel.Networking.VPN
                     // servers.
                     if (DNS is null)
                     {
-                        var i = mo.GetMethodParameters("SetDNSServerSearchOrder");
-                        i["DNSServerSearchOrder"] = null;
-                        var io = mo.InvokeMethod("SetDNSServerSearchOrder", i, null);
+                        var parameters = mo.GetMethodParameters("SetDNSServerSearchOrder");
+                        parameters["DNSServerSearchOrder"] = null;
+                        mo.InvokeMethod("SetDNSServerSearchOrder", parameters, null);
                     }
                     else
                     {
-                        var i = mo.GetMethodParameters("SetDNSServerSearchOrder");
+                        var parameters = mo.GetMethodParameters("SetDNSServerSearchOrder");
                         // Comma-separated input keeps its order, e.g. "a,b" gives primary a and
                         // secondary b. Entries are not trimmed.
-                        i["DNSServerSearchOrder"] = DNS.Split(',');
-                        var io = mo.InvokeMethod("SetDNSServerSearchOrder", i, null);
+                        parameters["DNSServerSearchOrder"] = DNS.Split(',');
+                        mo.InvokeMethod("SetDNSServerSearchOrder", parameters, null);
                     }
                 }
             }
@@ -90,9 +90,9 @@ namespace Calrivel.Networking.VPN
                 using (var response = request.GetResponse().GetResponseStream())
                 using (var reader = new System.IO.StreamReader(response))
                 {
-                    var respond = reader.ReadToEnd();
+                    var address = reader.ReadToEnd();
                     ServicePointManager.FindServicePoint(new Uri(url)).CloseConnectionGroup("Calrivel");
-                    return respond;
+                    return address;
                 }
             }
             catch (Exception e)
@@ -103,10 +103,10 @@ namespace Calrivel.Networking.VPN
         }
         public bool IsConnected()
         {
-            var pb = GetPublicIp();
+            var publicIp = GetPublicIp();
             ServicePointManager.FindServicePoint(new Uri("https://api.ipify.org")).CloseConnectionGroup("Calrivel");
-            AppCoordinator.DebugOutput(System.DateTime.Now.ToString("h:mm:ss ") + pb);
-            if (pb != null && pb != "0.0.0.0")
+            AppCoordinator.DebugOutput(System.DateTime.Now.ToString("h:mm:ss ") + publicIp);
+            if (publicIp != null && publicIp != "0.0.0.0")
             {
                 AppCoordinator.DebugOutput("Internet true");
                 return true;
