@@ -14,11 +14,11 @@ namespace Calrivel.CustomControls
     public partial class StatusLeds : UserControl
     {
         /// <summary>
-        /// Changes run through OnDepencyChanged, which fires only when the new value differs from
+        /// Changes run through OnDependencyChanged, which fires only when the new value differs from
         /// the old one. Setting the same Level twice does not repaint the lights.
         /// </summary>
-        public static readonly DependencyProperty level = DependencyProperty.Register("Level", typeof(byte), typeof(StatusLeds), new PropertyMetadata((byte)0, OnDepencyChanged));
-        public static readonly DependencyProperty connectionStatus = DependencyProperty.Register("ConnectionStatus", typeof(ConnectionStates), typeof(StatusLeds), new PropertyMetadata(ConnectionStates.Disconnected, OnDepencyChanged));
+        public static readonly DependencyProperty level = DependencyProperty.Register("Level", typeof(byte), typeof(StatusLeds), new PropertyMetadata((byte)0, OnDependencyChanged));
+        public static readonly DependencyProperty connectionStatus = DependencyProperty.Register("ConnectionStatus", typeof(ConnectionStates), typeof(StatusLeds), new PropertyMetadata(ConnectionStates.Disconnected, OnDependencyChanged));
 
         /// <summary>
         /// These defaults are read from Application.Current.Resources when the type is first
@@ -41,82 +41,82 @@ namespace Calrivel.CustomControls
         /// The lights are driven by both ConnectionStatus and Level. Whichever of the two changed
         /// last decides the three colours.
         /// </summary>
-        private static void OnDepencyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        private static void OnDependencyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            StatusLeds your_control = (StatusLeds)sender;
+            StatusLeds leds = (StatusLeds)sender;
 
             if (e.Property.Name == "ConnectionStatus")
             {
-                if (your_control.ConnectionStatus == ConnectionStates.Disconnected)
+                if (leds.ConnectionStatus == ConnectionStates.Disconnected)
                 {
                     // Stop the timer first. Otherwise a pending tick could overwrite the steady
                     // colours set below.
-                    your_control.stopAnimation();
+                    leds.stopAnimation();
 
-                    your_control.Color1 = (Brush)Application.Current.Resources["StatusDisconnected"];
-                    your_control.Color2 = (Brush)Application.Current.Resources["StatusDisconnected"];
-                    your_control.Color3 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    leds.Color1 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    leds.Color2 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    leds.Color3 = (Brush)Application.Current.Resources["StatusDisconnected"];
                 }
-                else if (your_control.ConnectionStatus == ConnectionStates.Error)
+                else if (leds.ConnectionStatus == ConnectionStates.Error)
                 {
-                    your_control.stopAnimation();
+                    leds.stopAnimation();
 
-                    your_control.Color1 = (Brush)Application.Current.Resources["StatusDisconnected"];
-                    your_control.Color2 = (Brush)Application.Current.Resources["StatusDisconnected"];
-                    your_control.Color3 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    leds.Color1 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    leds.Color2 = (Brush)Application.Current.Resources["StatusDisconnected"];
+                    leds.Color3 = (Brush)Application.Current.Resources["StatusDisconnected"];
                 }
-                else if (your_control.ConnectionStatus == ConnectionStates.Connected)
+                else if (leds.ConnectionStatus == ConnectionStates.Connected)
                 {
-                    your_control.stopAnimation();
+                    leds.stopAnimation();
 
-                    your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
-                    your_control.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
-                    your_control.Color3 = (Brush)Application.Current.Resources["StatusConnected"];
+                    leds.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                    leds.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                    leds.Color3 = (Brush)Application.Current.Resources["StatusConnected"];
                 }
-                else if (your_control.ConnectionStatus == ConnectionStates.Connecting)
+                else if (leds.ConnectionStatus == ConnectionStates.Connecting)
                 {
                     // Start from all grey. The first timer tick fires only after 350 ms, so these
                     // colours show until then.
-                    your_control.Color1 = (Brush)Application.Current.Resources["BVGrey"];
-                    your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
-                    your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                    leds.Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                    leds.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                    leds.Color3 = (Brush)Application.Current.Resources["BVGrey"];
 
-                    your_control.startAnimation(true);
+                    leds.startAnimation(true);
                 }
-                else if (your_control.ConnectionStatus == ConnectionStates.Disconnecting)
+                else if (leds.ConnectionStatus == ConnectionStates.Disconnecting)
                 {
-                    your_control.Color1 = (Brush)Application.Current.Resources["BVGrey"];
-                    your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
-                    your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                    leds.Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                    leds.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                    leds.Color3 = (Brush)Application.Current.Resources["BVGrey"];
 
-                    your_control.startAnimation(false);
+                    leds.startAnimation(false);
                 }
             }
             else if (e.Property.Name == "Level")
             {
                 // Level is a byte. Values 0 to 2 light that many lights in "StatusConnected", and
                 // any value from 3 to 255 lights all three.
-                switch (your_control.Level)
+                switch (leds.Level)
                 {
                     case 0:
-                        your_control.Color1 = (Brush)Application.Current.Resources["BVGrey"];
-                        your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
-                        your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                        leds.Color1 = (Brush)Application.Current.Resources["BVGrey"];
+                        leds.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                        leds.Color3 = (Brush)Application.Current.Resources["BVGrey"];
                         break;
                     case 1:
-                        your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
-                        your_control.Color2 = (Brush)Application.Current.Resources["BVGrey"];
-                        your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                        leds.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                        leds.Color2 = (Brush)Application.Current.Resources["BVGrey"];
+                        leds.Color3 = (Brush)Application.Current.Resources["BVGrey"];
                         break;
                     case 2:
-                        your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
-                        your_control.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
-                        your_control.Color3 = (Brush)Application.Current.Resources["BVGrey"];
+                        leds.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                        leds.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                        leds.Color3 = (Brush)Application.Current.Resources["BVGrey"];
                         break;
                     default:
-                        your_control.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
-                        your_control.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
-                        your_control.Color3 = (Brush)Application.Current.Resources["StatusConnected"];
+                        leds.Color1 = (Brush)Application.Current.Resources["StatusConnected"];
+                        leds.Color2 = (Brush)Application.Current.Resources["StatusConnected"];
+                        leds.Color3 = (Brush)Application.Current.Resources["StatusConnected"];
 
                         break;
                 }
