@@ -24,7 +24,7 @@ namespace Calrivel.Views
         /// </summary>
         private SplitTunnelingViewModel viewModel => (SplitTunnelingViewModel)DataContext;
 
-        public SplitTunnelingPage(ConnectionStates connectionSate)
+        public SplitTunnelingPage(ConnectionStates connectionState)
         {
             InitializeComponent();
             FlowDirection = SettingsHelper.Pagedirection;
@@ -60,13 +60,13 @@ namespace Calrivel.Views
 
             // States other than Connected, Connecting and Disconnected leave the checkbox in its
             // XAML default state.
-            if (connectionSate == ConnectionStates.Connected || connectionSate == ConnectionStates.Connecting)
+            if (connectionState == ConnectionStates.Connected || connectionState == ConnectionStates.Connecting)
             {
                 DisableSplitTunnelingButton();
                 return;
             }
 
-            if (connectionSate == ConnectionStates.Disconnected)
+            if (connectionState == ConnectionStates.Disconnected)
             {
                 EnableSplitTunnelingButton();
                 return;

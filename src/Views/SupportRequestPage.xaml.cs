@@ -39,7 +39,7 @@ namespace Calrivel.Views
             OnBackClicked();
         }
 
-        private void SendRequestdButton_Click(object sender, RoutedEventArgs e)
+        private void SendRequestButton_Click(object sender, RoutedEventArgs e)
         {
             OnSubmitClicked();
         }
