@@ -122,9 +122,8 @@ namespace Calrivel.CustomControls
         {
             get
             {
-                // Visible is 0 in the Visibility enum. When the arrow is visible the title gets
-                // only a top margin of 3.
-                if ((byte)(ArrowVisible) == 0)
+                // When the arrow is visible the title gets only a top margin of 3.
+                if (ArrowVisible == Visibility.Visible)
                     return new Thickness(0, 3, 0, 0);
 
                 // When the arrow is hidden or collapsed, a right margin of -25 lets the title

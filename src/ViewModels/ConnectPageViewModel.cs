@@ -21,7 +21,7 @@ namespace Calrivel.ViewModels
     {
         VPNConnectionWrapper connection;
         Timer aTimer;
-        public string ArrowSource => (SettingsHelper.Pagedirection == 0) ? "../Images/Application/RightArrow2.png" : "../Images/Application/LeftArrow2.png";
+        public string ArrowSource => (SettingsHelper.Pagedirection == FlowDirection.LeftToRight) ? "../Images/Application/RightArrow2.png" : "../Images/Application/LeftArrow2.png";
         public StaticStrings AppStrings => StaticStrings.GetInstance(this);
 
 

@@ -9,7 +9,7 @@ namespace Calrivel.Views
     /// </summary>
     public partial class GeneralSettingsPage : Page
     {
-        private SettingsViewModel viewModel => (SettingsViewModel)DataContext;
+        private GeneralSettingsViewModel viewModel => (GeneralSettingsViewModel)DataContext;
         
         public event Action OnBackClicked;
         public event Action OnResetPromptsClicked;

@@ -53,9 +53,8 @@ namespace Calrivel.Views
 
             dialog.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
 
-            // ShowDialog returns a Forms DialogResult, so this compares its name; any result other
-            // than OK, such as Cancel, attaches nothing.
-            if (dialog.ShowDialog().ToString() == "OK")
+            // Any result other than OK, such as Cancel, attaches nothing.
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Multiselect is off, so only the first chosen file is ever passed on.
                 if (dialog.FileNames.Length > 0)

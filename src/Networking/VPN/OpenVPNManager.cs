@@ -262,7 +262,6 @@ namespace Calrivel.Networking.VPN
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + "/Resources/openvpn" + path,
                 WindowStyle = ProcessWindowStyle.Hidden,
             };
-            string configPath = this.configPath;
             // Credentials are passed on the command line as well as in the config's auth-user-pass
             // line.
             starterInfo.Arguments = $"--config \"{configPath}\" --auth-user-pass \"{credentialsPath}\"";
