@@ -1811,12 +1811,12 @@ namespace Calrivel
 				locationView.OnFavoritesChange += () =>
 				{
 					SettingsHelper.SaveFavorites(locationViewModel.servers);
-					((SelectLocationViewModel)locationView.DataContext).OnPropertyChanged("Servers");
-					((SelectLocationViewModel)locationView.DataContext).OnPropertyChanged("FavoriteServers");
-					((SelectLocationViewModel)locationView.DataContext).OnPropertyChanged("RecommendedServers");
-					((SelectLocationViewModel)locationView.DataContext).OnPropertyChanged("RecentServers");
-					((SelectLocationViewModel)locationView.DataContext).OnPropertyChanged("NoResults");
-					((SelectLocationViewModel)locationView.DataContext).OnPropertyChanged("AllServers");
+					locationViewModel.OnPropertyChanged("Servers");
+					locationViewModel.OnPropertyChanged("FavoriteServers");
+					locationViewModel.OnPropertyChanged("RecommendedServers");
+					locationViewModel.OnPropertyChanged("RecentServers");
+					locationViewModel.OnPropertyChanged("NoResults");
+					locationViewModel.OnPropertyChanged("AllServers");
 				};
 				locationView.InitializeSections();
 				locationViewModel.updateSections();
@@ -2121,7 +2121,7 @@ namespace Calrivel
 				};
 				changePasswordViewModel.OnPasswordSave += (message) =>
 				{
-					((Page)changePasswordView).ShowAlert(message, true, () => {
+					changePasswordView.ShowAlert(message, true, () => {
 						ShowAccountView();
 					}, null, "Ok", "Cancel", false);
 				};
@@ -2177,7 +2177,7 @@ namespace Calrivel
 
 							Application.Current.Dispatcher.Invoke(() =>
 							{
-								((Page)supportRequestView).ShowAlert(response, false, () => {
+								supportRequestView.ShowAlert(response, false, () => {
 									ShowConnectView();
 								}, () => {
 									ShowConnectView();
@@ -2200,7 +2200,7 @@ namespace Calrivel
 							}
 							Application.Current.Dispatcher.Invoke(() =>
 							{
-								((Page)supportRequestView).ShowAlert(StaticStrings.ERROR_DURING_TICKET_SUBMIT + " " + e.Message, false, () => {
+								supportRequestView.ShowAlert(StaticStrings.ERROR_DURING_TICKET_SUBMIT + " " + e.Message, false, () => {
 									ShowConnectView();
 								}, () => {
 									ShowConnectView();
