@@ -68,7 +68,7 @@ namespace Calrivel
 		private bool autoconnectwaitingfordisconnect = false;
 		private bool canshowprompt = true;
 		private bool canshowconnectprompt = true;
-		public static bool skipBallon = false;
+		public static bool skipBalloon = false;
 		public static void DebugOutput(string msg)
 		{
 			Log.Add(msg);
@@ -539,7 +539,7 @@ namespace Calrivel
 		}
 		private void quitMenuItem_Click(object sender, EventArgs e)
 		{
-			skipBallon = true;
+			skipBalloon = true;
 			trayIcon.Visible = false;
 			Application.Current.Shutdown();
 		}
@@ -1067,12 +1067,12 @@ namespace Calrivel
 						{
 							PageExtensions.ShowAlert(currentPage, StaticStrings.CANNOT_CONNECT_TO_API, false, () =>
 							{
-								skipBallon = true;
+								skipBalloon = true;
 								Application.Current.Shutdown();
 							},
 							() =>
 							{
-								skipBallon = true;
+								skipBalloon = true;
 								Application.Current.Shutdown();
 							}, "Ok", "Cancel", false);
 						}
@@ -1310,10 +1310,10 @@ namespace Calrivel
 					Application.Current.Dispatcher.Invoke(() =>
 					{					
 						AlertPopup(StaticStrings.SERVER_LIST_FETCH_FAILED.Replace("[count]",ServerFetchCount.ToString()), () => {
-							skipBallon = true;
+							skipBalloon = true;
 							Application.Current.Shutdown();
 						}, () => {
-							skipBallon = true;
+							skipBalloon = true;
 							Application.Current.Shutdown();
 						});
 					}, System.Windows.Threading.DispatcherPriority.Background);
@@ -1474,7 +1474,7 @@ namespace Calrivel
 								{
 									SettingsHelper.MinimizeOnExit = false;
 								}
-								skipBallon = true;
+								skipBalloon = true;
 								trayIcon.Visible = false;
 								Application.Current.Shutdown();
 							}, (ask) =>
@@ -1499,7 +1499,7 @@ namespace Calrivel
 						}
 						else
 						{
-							skipBallon = true;
+							skipBalloon = true;
 						}
 					}
 
@@ -1509,14 +1509,14 @@ namespace Calrivel
 				{
 					if (!welcomeWindow.IsVisible)
 					{
-						// skipBallon suppresses only the next hide and is then reset, so each exit
+						// skipBalloon suppresses only the next hide and is then reset, so each exit
 						// path sets it just before closing.
-						if (!skipBallon)
+						if (!skipBalloon)
 						{
 							if (trayIcon != null)
 								trayIcon.ShowBalloonTip(1500, "Calrivel", StaticStrings.MINIMIZED_TO_TRAY_BALLON, trayIcon.BalloonTipIcon);
 						}
-						skipBallon = false;
+						skipBalloon = false;
 					}
 				};
 

@@ -198,7 +198,7 @@ namespace Calrivel
                 {
                     case ExitMenuId:
                         // Set the Flag to True, so we can later differ between "Close" and "custom Menu Item clicked".
-                        AppCoordinator.skipBallon = true;
+                        AppCoordinator.skipBalloon = true;
                         // The tray icon is hidden before Shutdown so it goes away along with the
                         // app.
                         AppCoordinator.trayIcon.Visible = false;

@@ -17,7 +17,7 @@ namespace Calrivel.Views
     {
         LocationsSection recomsection;
         LocationsSection recentsection;
-        LocationsSection favoritsection;
+        LocationsSection favoritesection;
 
         /// <summary>
         /// Throws InvalidCastException if DataContext is not a SelectLocationViewModel; every
@@ -50,9 +50,9 @@ namespace Calrivel.Views
                 {
                     if (recentsection.listBox.ItemContainerGenerator.ContainerFromItem(recentsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = false;
                 }
-                for (int i = 0; i < favoritsection.listBox.Items.Count; i++)
+                for (int i = 0; i < favoritesection.listBox.Items.Count; i++)
                 {
-                    if (favoritsection.listBox.ItemContainerGenerator.ContainerFromItem(favoritsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = false;
+                    if (favoritesection.listBox.ItemContainerGenerator.ContainerFromItem(favoritesection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = false;
                 }
                 // Only top-level tree containers are reached, so a selected server inside an
                 // expanded country is not cleared by this loop.
@@ -89,11 +89,11 @@ namespace Calrivel.Views
                         if (recentsection.listBox.ItemContainerGenerator.ContainerFromItem(recentsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = true;
                     }
                 }
-                for (int i = 0; i < favoritsection.listBox.Items.Count; i++)
+                for (int i = 0; i < favoritesection.listBox.Items.Count; i++)
                 {
-                    if (((Server)favoritsection.listBox.Items.GetItemAt(i)).ID == ID)
+                    if (((Server)favoritesection.listBox.Items.GetItemAt(i)).ID == ID)
                     {
-                        if (favoritsection.listBox.ItemContainerGenerator.ContainerFromItem(favoritsection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = true;
+                        if (favoritesection.listBox.ItemContainerGenerator.ContainerFromItem(favoritesection.listBox.Items[i]) is ListBoxItem item) item.IsSelected = true;
                     }
                 }
             }
@@ -182,14 +182,14 @@ namespace Calrivel.Views
                     recomsection.OnServerSelect += OnSelectionChange;
                     newlist.Add(recomsection);
 
-                    favoritsection = new LocationsSection();
-                    favoritsection.Title = StaticStrings.SERVERS_FAVORITES;
-                    Binding bindingfavorit = new Binding("FavoriteServers");
-                    bindingfavorit.Mode = BindingMode.OneWay;
-                    favoritsection.SetBinding(LocationsSection.serversList, bindingfavorit);
-                    favoritsection.OnFavoriteChanged += OnFavoritesChange;
-                    favoritsection.OnServerSelect += OnSelectionChange;
-                    newlist.Add(favoritsection);
+                    favoritesection = new LocationsSection();
+                    favoritesection.Title = StaticStrings.SERVERS_FAVORITES;
+                    Binding bindingfavorite = new Binding("FavoriteServers");
+                    bindingfavorite.Mode = BindingMode.OneWay;
+                    favoritesection.SetBinding(LocationsSection.serversList, bindingfavorite);
+                    favoritesection.OnFavoriteChanged += OnFavoritesChange;
+                    favoritesection.OnServerSelect += OnSelectionChange;
+                    newlist.Add(favoritesection);
 
                     recentsection = new LocationsSection();
                     recentsection.Title = StaticStrings.SERVERS_RECENT;
@@ -202,7 +202,7 @@ namespace Calrivel.Views
 
                     // Shares the new section instances and the view model through StaticStrings,
                     // so code elsewhere can reach them.
-                    StaticStrings.SetSections(favoritsection, recentsection, recomsection);
+                    StaticStrings.SetSections(favoritesection, recentsection, recomsection);
                     StaticStrings.AddCaller(viewModel);
                 }
             }
@@ -375,9 +375,9 @@ namespace Calrivel.Views
                                 recomsection.sectionHeader.Focus();
                                 e.Handled = true;
                             }
-                            else if (LocationsSection.GetVisibility(favoritsection))
+                            else if (LocationsSection.GetVisibility(favoritesection))
                             {
-                                favoritsection.sectionHeader.Focus();
+                                favoritesection.sectionHeader.Focus();
                                 e.Handled = true;
                             }
                             else if (LocationsSection.GetVisibility(recentsection))
